@@ -67,18 +67,18 @@ public partial class App : Application
         var wallet = new WalletSource(tokens, new WalletClient());
 
         _vm = new MainViewModel(
-            client: new PipeServiceClient(),
-            storage: new SessionStorageAdapter(store),
+            service: new PipeServiceClient(),
+            sessions: new SessionStorageAdapter(store),
             wallet: wallet,
-            proxy: new ProxySettingsManager(registry, notifier),
+            routing: new ProxySettingsManager(registry, notifier),
             certificate: new CertificateSetup(
                 registry, notifier, certificates,
-                write: (path, text) => File.WriteAllText(path, text),
-                artifactPath: AppPaths.CaPem,
-                readArtifact: path => File.Exists(path) ? File.ReadAllText(path) : null),
-            certificates: certificates,
+                writeFile: (path, text) => File.WriteAllText(path, text),
+                pemPath: AppPaths.CaPem,
+                readFile: path => File.Exists(path) ? File.ReadAllText(path) : null),
+            certStore: certificates,
             auth: new DeviceAuthAdapter(new DeviceAuthClient()),
-            service: new WindowsServiceControl(),
+            serviceControl: new WindowsServiceControl(),
             openBrowser: OpenBrowser,
             policy: policy,
             log: Log);

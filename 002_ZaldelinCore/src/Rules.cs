@@ -24,3 +24,13 @@ public sealed record HostRules(
 public sealed record AgentRules(
     [property: JsonPropertyName("version")] int Version,
     [property: JsonPropertyName("hosts")] IReadOnlyList<HostRules> Hosts);
+
+/// <summary>
+/// What a path rule decides: send the request to the router at <see cref="EngineOptions.ProxyBase"/>,
+/// or let it go direct to its origin.
+/// </summary>
+public enum RuleDecision
+{
+    Direct,
+    Route,
+}

@@ -57,7 +57,7 @@ public static class AppLinkRouter
         if (!ApiBases.TryValidate(api.ToString(), out var baseUri, out var error))
             return new AppLinkAction(null, "Zaldelin named an unrecognised server. Please try again later.");
 
-        return new AppLinkAction(new DeviceApproval(link.Token, baseUri!, error), null);
+        return new AppLinkAction(new DeviceApproval(link.Token, baseUri, link.Region), null);
     }
 
     private static string? QueryValue(string query, string name)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Zaldelin.App.Logic;

@@ -29,8 +29,6 @@ public enum CertificateUpdateState
 
 public enum AppSurface { SetupWindow, TrayOnly }
 
-public enum NoticeKind { Info, SignInAgain }
-
 /// <summary>
 /// Outcome of comparing stored settings against the system, distinguishing a local revert from a
 /// change made elsewhere.
