@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 
 namespace Zaldelin.Core;
@@ -18,8 +19,7 @@ public sealed class DeviceAuthClient
     public const string RefusedMessage = "This sign-in link has expired or was already used. Please sign in again.";
 
     /// <summary>An unguessable, URL-safe value that ties the returned link to this attempt.</summary>
-    public static string MakeState() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
-        .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public static string MakeState() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     public static Uri SignInUrl(string state) => new(Endpoints.SignIn, "?state=" + Uri.EscapeDataString(state));
 
