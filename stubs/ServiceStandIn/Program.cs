@@ -20,11 +20,13 @@ DeviceSession? session = null;
 var (pem, sha256) = NewRoot();
 
 Console.WriteLine($"Serving the pipe zaldelin; root certificate {sha256}. Ctrl+C stops.");
+var next = Listen();
 while (true)
 {
-    await using var pipe = new NamedPipeServerStream("zaldelin", PipeDirection.InOut, 1,
-        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-    await pipe.WaitForConnectionAsync();
+    await next.WaitForConnectionAsync();
+    // The next instance listens before this one is served and disposed, so no client finds the pipe gone.
+    await using var pipe = next;
+    next = Listen();
     try
     {
         using var reader = new StreamReader(pipe, leaveOpen: true);
@@ -39,6 +41,9 @@ while (true)
         // The app closed the pipe early; wait for the next one.
     }
 }
+
+static NamedPipeServerStream Listen() => new("zaldelin", PipeDirection.InOut, 2,
+    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
 ServiceResponse Handle(ServiceRequest? request)
 {

@@ -107,13 +107,15 @@ sealed class TestService : IAsyncDisposable
 
     private async Task ServeAsync()
     {
-        while (!_stop.IsCancellationRequested)
+        var next = Listen();
+        while (true)
         {
+            await using var pipe = next;
             try
             {
-                await using var pipe = new NamedPipeServerStream("zaldelin", PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(_stop.Token);
+                // The next instance listens before this one is served and disposed, so no client finds the pipe gone.
+                next = Listen();
                 using var reader = new StreamReader(pipe, leaveOpen: true);
                 await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
                 var request = ServiceProtocol.DeserializeRequest(await reader.ReadLineAsync() ?? "")!;
@@ -124,6 +126,9 @@ sealed class TestService : IAsyncDisposable
             catch (IOException) { }
         }
     }
+
+    private static NamedPipeServerStream Listen() => new("zaldelin", PipeDirection.InOut, 2,
+        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     public async ValueTask DisposeAsync()
     {
