@@ -545,6 +545,7 @@ public sealed class MainViewModel : ObservableBase
         _certificateUpdateFailed = false;
         _certificateUpdated = false;
         RaiseCertificateUpdate();
+        UpdateCertificateCommand.Refresh();
 
         // The fingerprint is kept from before the update so the old certificate can be removed
         // after the new one is trusted.
