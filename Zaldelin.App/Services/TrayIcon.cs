@@ -2,7 +2,7 @@ using System.ComponentModel;
 using Zaldelin.App.Logic;
 using Zaldelin.App.ViewModels;
 using Microsoft.Win32;
-using WinFormsApplication = System.Windows.Application;
+using WpfApplication = System.Windows.Application;
 using WinFormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using WinFormsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 using WinFormsToolStripSeparator = System.Windows.Forms.ToolStripSeparator;
@@ -73,7 +73,7 @@ public sealed class TrayIcon : IDisposable
     private static System.Drawing.Icon LoadIcon(bool darkGlyph)
     {
         // The null-forgiving call throws if the resource is not in the assembly.
-        using var stream = WinFormsApplication.GetResourceStream(
+        using var stream = WpfApplication.GetResourceStream(
             new Uri($"pack://application:,,,/{TrayTheme.IconResource(darkGlyph)}"))!.Stream;
         return new System.Drawing.Icon(stream, WinFormsSystemInformation.SmallIconSize);
     }
