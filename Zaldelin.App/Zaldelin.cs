@@ -39,7 +39,7 @@ public partial class App : Application
         if (!createdNew)
         {
             var opening = e.Args.FirstOrDefault(arg => AppLinkRouter.Parse(arg) is not null);
-            var message = opening ?? "show";
+            var message = opening ?? AppInstanceIpc.ShowMessage;
             // Task.Run keeps the wait off the UI thread's synchronization context, and this
             // instance blocks for up to 5 s before it shuts down.
             Task.Run(() => AppInstanceIpc.SendAsync(message, TimeSpan.FromSeconds(5))).GetAwaiter().GetResult();

@@ -37,8 +37,8 @@ public sealed class CertificateSetup
         // content replaces old.
         _writeFile(_pemPath, pem);
         // Skipping an unchanged variable avoids an environment-change broadcast on every save.
-        if (_registry.GetString(RegistryScope.CurrentUser, "Environment", EnvVar) == _pemPath) return;
-        _registry.SetString(RegistryScope.CurrentUser, "Environment", EnvVar, _pemPath);
+        if (_registry.GetString(RegistryScope.CurrentUser, ProxySettingsManager.EnvironmentKey, EnvVar) == _pemPath) return;
+        _registry.SetString(RegistryScope.CurrentUser, ProxySettingsManager.EnvironmentKey, EnvVar, _pemPath);
         // Tells running Windows processes the user environment changed; Node still reads it only
         // at startup.
         _notifier.BroadcastEnvironmentChanged();

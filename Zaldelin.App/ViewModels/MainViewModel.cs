@@ -194,7 +194,7 @@ public sealed class MainViewModel : ObservableBase
     public string HeadlineDetail => Headlines.Detail(Headline);
     public string FooterStatus => Headlines.Footer(Headline);
     public bool ShowCouldNotStart => IsSetUp && RoutingOn && !EngineRunning && Loaded;
-    public string CouldNotStartText => "Zaldelin couldn’t start. It will try again shortly.";
+    public string CouldNotStartText => Headlines.CouldNotStart;
 
     public bool HasNotice => _notice is not null;
     public string NoticeText => _notice?.Text ?? "";
