@@ -16,27 +16,9 @@ internal sealed class BufferedConn : Stream
 
     public const int MaxHeaderBytes = 64 * 1024;
 
-    public override bool CanRead
-    {
-        get
-        {
-            return true;
-        }
-    }
-    public override bool CanSeek
-    {
-        get
-        {
-            return false;
-        }
-    }
-    public override bool CanWrite
-    {
-        get
-        {
-            return true;
-        }
-    }
+    public override bool CanRead => true;
+    public override bool CanSeek => false;
+    public override bool CanWrite => true;
 
     public override long Length => throw new NotSupportedException();
 
