@@ -432,8 +432,8 @@ public sealed class MainViewModel : ObservableBase
         }
         catch (Exception ex)
         {
-            if (ex is ZaldelinSignInException sio)
-                Log(sio.LogDetail);
+            if (ex is ZaldelinSignInException refused)
+                Log(refused.LogDetail);
             else
                 Log("sign-in failed: " + ErrorCodes.Describe(ex));
 
