@@ -87,8 +87,7 @@ public static class Formatting
 
             // The non-blank check above guarantees key has a first character; "fortnightly" gives
             // "Fortnightly".
-            var unknown = char.ToUpperInvariant(key[0]);
-            return unknown + key[1..];
+            return char.ToUpperInvariant(key[0]) + key[1..];
         }
 
         // Only a month starting at midnight on the 1st counts, so 15 Mar to 15 Apr gets no
